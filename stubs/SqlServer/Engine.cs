@@ -118,7 +118,7 @@ namespace SqlServerStub
         }
 
         /// <summary>Runs one statement of the session, writes its rows and returns its row count, or -1 for none.</summary>
-        public long Execute(Session session, string sql, Dictionary<string, Server.Parameter> args, TdsWriter w)
+        public long Execute(Session session, string sql, Dictionary<string, string> args, TdsWriter w)
         {
             const string end = @"\s*;?\s*$";
             Match m;
@@ -147,7 +147,7 @@ namespace SqlServerStub
                 }
                 if ((m = Statement(sql, @"select spid from master\.dbo\.sysprocesses where dbid = db_id\((@\w+)\)" + end)).Success)
                 {
-                    string db = args[m.Groups[1].Value].Value;
+                    string db = args[m.Groups[1].Value];
                     List<Session> found = sessions.Values.Where(s => db != null && Same(s.Database, db)).ToList();
                     w.Column("spid", true);
                     foreach (Session s in found)
@@ -169,7 +169,7 @@ namespace SqlServerStub
                 if ((m = Statement(sql, "backup database " + Name + @" to disk\s*=\s*(@\w+) with skip" + end)).Success)
                 {
                     string file = Database(Unquote(m.Groups[1].Value));
-                    string path = args[m.Groups[2].Value].Value;
+                    string path = args[m.Groups[2].Value];
                     string target = path.Replace('\\', '/');
                     if (!Directory.Exists(Path.GetDirectoryName(target)))
                         throw new StubError(3201, string.Format("Cannot open backup device '{0}'. Operating system error 3(The system cannot find the path specified.).", path));

@@ -158,7 +158,7 @@ namespace SqlServerStub
         }
 
         /// <summary>Runs one statement and ends it with a DONE of the given kind, after its rows or its error.</summary>
-        void Answer(TdsWriter w, Session session, string sql, Dictionary<string, Parameter> args, byte done)
+        void Answer(TdsWriter w, Session session, string sql, Dictionary<string, string> args, byte done)
         {
             try
             {
@@ -185,12 +185,12 @@ namespace SqlServerStub
                 string name = nameLength == 0xFFFF ? "#" + U16(m, at + 2) : Text(m, at + 2, nameLength);
                 at += 2 + (nameLength == 0xFFFF ? 2 : nameLength * 2) + 2;
                 List<Parameter> list = new List<Parameter>();
-                Dictionary<string, Parameter> args = new Dictionary<string, Parameter>(StringComparer.OrdinalIgnoreCase);
+                Dictionary<string, string> args = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 while (at < m.Length)
                 {
                     Parameter p = new Parameter(m, ref at) { Ordinal = list.Count };
                     list.Add(p);
-                    args[p.Name] = p;
+                    args[p.Name] = p.Value;
                 }
                 if (name == "#10")
                 {
@@ -218,7 +218,7 @@ namespace SqlServerStub
         }
 
         /// <summary>An RPC parameter: its name, whether it is an output, its type and its value as text.</summary>
-        public class Parameter
+        class Parameter
         {
             public string Name, Value;
             public int Ordinal;
