@@ -32,7 +32,7 @@ namespace SqlServerStub
     public class Engine
     {
         /// <summary>A name as it stands in a statement: [a]]b] or a word.</summary>
-        public const string Name = @"(\[(?:[^\]]|\]\])*\]|\w+)";
+        const string Name = @"(\[(?:[^\]]|\]\])*\]|\w+)";
 
         readonly string folder;
         readonly Dictionary<int, Session> sessions = new Dictionary<int, Session>();
@@ -45,7 +45,7 @@ namespace SqlServerStub
                 File.WriteAllText(Path.Combine(folder, "master.mdf"), "");
         }
 
-        public static string Unquote(string name)
+        static string Unquote(string name)
         {
             return name.StartsWith("[") ? name.Substring(1, name.Length - 2).Replace("]]", "]") : name;
         }
