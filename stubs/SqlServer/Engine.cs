@@ -109,6 +109,17 @@ namespace SqlServerStub
         }
 
         /// <summary>
+        /// Throws the error, with the name in its text, unless the session's database holds an
+        /// object named as the statement's first name.
+        /// </summary>
+        void Require(Session session, Match statement, int number, string message)
+        {
+            string name = Unquote(statement.Groups[1].Value);
+            if (FindObject(Database(session.Database), name) == null)
+                throw new StubError(number, string.Format(message, name));
+        }
+
+        /// <summary>
         /// Leading white space and -- comments are skipped, and the words of the pattern may be
         /// parted by any white space.
         /// </summary>
@@ -209,23 +220,17 @@ namespace SqlServerStub
                 }
                 if ((m = Statement(sql, "exec " + Name)).Success)
                 {
-                    string name = Unquote(m.Groups[1].Value);
-                    if (FindObject(Database(session.Database), name) == null)
-                        throw new StubError(2812, string.Format("Could not find stored procedure '{0}'.", name));
+                    Require(session, m, 2812, "Could not find stored procedure '{0}'.");
                     return -1;
                 }
                 if ((m = Statement(sql, "alter table " + Name + " (?:enable|disable) trigger all" + end)).Success)
                 {
-                    string name = Unquote(m.Groups[1].Value);
-                    if (FindObject(Database(session.Database), name) == null)
-                        throw new StubError(4902, string.Format("Cannot find the object \"{0}\" because it does not exist or you do not have permissions.", name));
+                    Require(session, m, 4902, "Cannot find the object \"{0}\" because it does not exist or you do not have permissions.");
                     return -1;
                 }
                 if ((m = Statement(sql, "(?:insert into|update) " + Name)).Success)
                 {
-                    string name = Unquote(m.Groups[1].Value);
-                    if (FindObject(Database(session.Database), name) == null)
-                        throw new StubError(208, string.Format("Invalid object name '{0}'.", name));
+                    Require(session, m, 208, "Invalid object name '{0}'.");
                     return 0;
                 }
                 throw new StubError(50000, "The SQL Server stand-in does not support this statement: " + sql.Trim().Split('\n')[0]);
