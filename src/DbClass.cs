@@ -207,10 +207,9 @@ namespace DropDB_PL
         /// </summary>
         public static void deleteDB(List<string> item, SqlConnectionStringBuilder sb, bool corrupt)
         {
-            try
+            foreach (string p in item)
             {
-
-                foreach (string p in item)
+                try
                 {
                     DbClass.killSessions(p, sb);
                     // Releases pooled connections from this process that could still point at the
@@ -224,15 +223,15 @@ namespace DropDB_PL
                     sqlCom.ExecuteNonQuery();
                     conn.Close();
                 }
-            }
-            catch (SqlException e)
-            {
-                // Error 3701 (the database does not exist or cannot be dropped) and error 3702
-                // (the database is in use) are swallowed. Any other SqlException is rethrown. The
-                // catch sits outside the loop, so after a swallowed error the remaining names in
-                // the list are not processed.
-                if (e.Number != 3701 && e.Number != 3702)
-                    throw;
+                catch (SqlException e)
+                {
+                    // Error 3701 (the database does not exist or cannot be dropped) and error 3702
+                    // (the database is in use) are swallowed. Any other SqlException is rethrown. The
+                    // catch sits inside the loop, so after a swallowed error the remaining names in
+                    // the list are still dropped.
+                    if (e.Number != 3701 && e.Number != 3702)
+                        throw;
+                }
             }
         }
 

@@ -138,7 +138,7 @@ namespace DropDB_PL.Tests
         }
 
         [Fact]
-        public void Delete_EndsTheSessionsAndDropsTheChosenDatabases()
+        public void Delete_EndsTheSessionsAndDropsTheChosenDatabases_PastOneThatIsGone()
         {
             Connect(server);
             Choose("Shop", "Store2");
@@ -153,7 +153,8 @@ namespace DropDB_PL.Tests
             Assert.Empty(Listed());
             Assert.False(File.Exists(Path.Combine(folder, "Shop.mdf")));
             Assert.False(File.Exists(Path.Combine(folder, "Store2.mdf")));
-            DbClass.deleteDB(new List<string> { "Shop" }, Builder(server), false);
+            DbClass.deleteDB(new List<string> { "Shop", "Other" }, Builder(server), false);
+            Assert.False(File.Exists(Path.Combine(folder, "Other.mdf")));
         }
 
         [Fact]
