@@ -405,6 +405,7 @@ namespace DropDB_PL
 @"    join storedoclinelink ll2 on ll.linkid=ll2.linkfromid  " + System.Environment.NewLine +
 @"    join storedocline l2 on ll2.ToID=l2.LineID  " + System.Environment.NewLine +
 @"    join storedoc d2 on l2.StoreDocID=d2.StoreDocID  " + System.Environment.NewLine +
+@"    where d2.StoreDocID not in (select StoreDocID from #t)  " + System.Environment.NewLine +
 @"    group by d2.StoreDocID  " + System.Environment.NewLine +
 @"  end     " + System.Environment.NewLine +
 @"    " + System.Environment.NewLine +
@@ -784,6 +785,7 @@ namespace DropDB_PL
 @"    join storedoclinelink ll2 on ll.linkid=ll2.linkfromid  " + System.Environment.NewLine +
 @"    join storedocline l2 on ll2.ToID=l2.LineID  " + System.Environment.NewLine +
 @"    join storedoc d2 on l2.StoreDocID=d2.StoreDocID  " + System.Environment.NewLine +
+@"    where d2.StoreDocID not in (select StoreDocID from #t)  " + System.Environment.NewLine +
 @"    group by d2.StoreDocID  " + System.Environment.NewLine +
 @"  end     " + System.Environment.NewLine +
 @"    " + System.Environment.NewLine +
