@@ -94,7 +94,7 @@ namespace DropDB_PL
         /// <summary>
         /// Runs a scalar query with a 300-second timeout and returns the first column of the first
         /// row, or null when there are no rows. toDatabase is not read. The connection is closed
-        /// only when the query succeeds.
+        /// also when the query throws.
         /// </summary>
         public static object GetValue(string sql, bool toDatabase, SqlConnectionStringBuilder sb)
         {
@@ -103,8 +103,14 @@ namespace DropDB_PL
             SqlCommand sqlCom = new SqlCommand(sql, conn);
             conn.Open();
             sqlCom.CommandTimeout = 300;
-            retValue = sqlCom.ExecuteScalar();
-            sqlCom.Connection.Close();
+            try
+            {
+                retValue = sqlCom.ExecuteScalar();
+            }
+            finally
+            {
+                sqlCom.Connection.Close();
+            }
             return retValue;
         }
 
@@ -187,6 +193,7 @@ namespace DropDB_PL
             sqlCom.Parameters.Add(new SqlParameter("@strAnswerSummary", SqlDbType.NVarChar, 50) { Direction = ParameterDirection.Output });
             sqlCom.Parameters.Add(new SqlParameter("@strAnswer", SqlDbType.NVarChar, -1) { Direction = ParameterDirection.Output });
             sqlCom.ExecuteNonQuery();
+            conn.Close();
             resultTextSummary = Convert.ToString(sqlCom.Parameters[1].Value);
             resultText = Convert.ToString(sqlCom.Parameters[2].Value);
             return Convert.ToBoolean(sqlCom.Parameters[0].Value);
@@ -266,6 +273,7 @@ namespace DropDB_PL
             catch (Exception ex1)
             {
                 string message = ex1.Message;
+                conn.Close();
                 return false;
             }
         }
