@@ -88,10 +88,16 @@ namespace SqlServerStub
             return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
         }
 
+        /// <summary>Whether the line of a database file is the object of that name.</summary>
+        static bool Names(string line, string name)
+        {
+            return Same(line.Split('|')[0], name);
+        }
+
         /// <summary>The line of the object of that name in the database file, split at '|', or null.</summary>
         static string[] FindObject(string file, string name)
         {
-            return File.ReadAllLines(file).Select(line => line.Split('|')).FirstOrDefault(o => Same(o[0], name));
+            return File.ReadAllLines(file).FirstOrDefault(line => Names(line, name))?.Split('|');
         }
 
         /// <summary>The line of procedure [db].dbo.P, called as an RPC.</summary>
@@ -147,7 +153,7 @@ namespace SqlServerStub
                 {
                     string file = Database(Unquote(m.Groups[2].Value));
                     w.Column(m.Groups[1].Value, true);
-                    w.Row(File.ReadAllLines(file).Count(line => Same(line.Split('|')[0], m.Groups[3].Value)));
+                    w.Row(File.ReadAllLines(file).Count(line => Names(line, m.Groups[3].Value)));
                     return 1;
                 }
                 if (Statement(sql, @"select top 1 physical_name from sys\.database_files" + end).Success)
@@ -203,7 +209,7 @@ namespace SqlServerStub
                     string file = Database(session.Database);
                     string name = Unquote(m.Groups[2].Value);
                     List<string> lines = File.ReadAllLines(file).ToList();
-                    int at = lines.FindIndex(line => Same(line.Split('|')[0], name));
+                    int at = lines.FindIndex(line => Names(line, name));
                     string verb = m.Groups[1].Value.ToLowerInvariant();
                     if (verb == "create" && at >= 0)
                         throw new StubError(2714, string.Format("There is already an object named '{0}' in the database.", name));
