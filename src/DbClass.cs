@@ -84,8 +84,8 @@ namespace DropDB_PL
         /// </summary>
         public static string GetDefaultBackupPath(SqlConnectionStringBuilder sb)
         {
-            string sqlCommmand = "select top 1 physical_name from sys.database_files;";
-            string path = Convert.ToString(DbClass.GetValue(sqlCommmand, false, sb));
+            string sql = "select top 1 physical_name from sys.database_files;";
+            string path = Convert.ToString(DbClass.GetValue(sql, false, sb));
             FileInfo finf = new FileInfo(path);
             path = finf.DirectoryName + @"\Backup\manual\";
             return path;
@@ -124,15 +124,15 @@ namespace DropDB_PL
         {
             string file;
             bool havePath = false;
-            int defaultFileBackupExtension = 1;
+            int fileNumber = 1;
 
             while (!havePath)
             {
                 // The date part uses the local clock at the time of the call, in yyyyMMdd form.
-                file = string.Format("{0}_{1}_{2}_{3}.bak", db, DateTime.Now.ToString("yyyyMMdd"), "BeforeKPK", defaultFileBackupExtension.ToString());
+                file = string.Format("{0}_{1}_{2}_{3}.bak", db, DateTime.Now.ToString("yyyyMMdd"), "BeforeKPK", fileNumber.ToString());
                 if (File.Exists(path + file))
                 {
-                    defaultFileBackupExtension++;
+                    fileNumber++;
                 }
                 else
                 {
