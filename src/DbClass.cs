@@ -171,7 +171,7 @@ namespace DropDB_PL
             }
             catch (SqlException ex)
             {
-                MessageBox.Show(ex.Message.ToString());
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -270,9 +270,8 @@ namespace DropDB_PL
                 if (x > 0) return true;
                 else return false;
             }
-            catch (Exception ex1)
+            catch (Exception)
             {
-                string message = ex1.Message;
                 conn.Close();
                 return false;
             }
@@ -283,7 +282,6 @@ namespace DropDB_PL
         /// </summary>
         public static void killSessions(string db, SqlConnectionStringBuilder sb)
         {
-            SqlConnection conn = new SqlConnection(sb.ToString());
             List<string> sessions = getSessions(db, sb);
             murder(sessions, sb);
         }
